@@ -1,0 +1,10 @@
+using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Net.Http; using System.Security.Cryptography; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Threading.Tasks; using Vellario.Core.Models;
+namespace Vellario.Providers.M3U{
+public sealed record M3uImportResult(IReadOnlyList<Category> Categories,IReadOnlyList<Channel> Channels);
+public sealed class M3uImportService{
+readonly HttpClient _http=new(){Timeout=TimeSpan.FromSeconds(45)};
+public async Task<M3uImportResult> ImportAsync(string source,CancellationToken ct=default){if(Uri.TryCreate(source,UriKind.Absolute,out var u)&&(u.Scheme=="http"||u.Scheme=="https")){var r=await _http.GetStringAsync(u,ct);return Parse(r);}return Parse(await File.ReadAllTextAsync(source,ct));}
+public M3uImportResult Parse(string text){var channels=new List<Channel>();var categories=new Dictionary<string,Category>(StringComparer.OrdinalIgnoreCase);string? pending=null;foreach(var raw in text.Replace("\r","").Split('\n')){var line=raw.Trim();if(line.StartsWith("#EXTINF",StringComparison.OrdinalIgnoreCase)){pending=line;}else if(pending!=null&&line.Length>0&&!line.StartsWith('#')){var name=pending.Contains(',')?pending[(pending.LastIndexOf(',')+1)..].Trim():"Channel";var group=Attr(pending,"group-title")??"Uncategorized";var catId=Stable(group);categories.TryAdd(group,new Category{ExternalId=catId,Name=group});channels.Add(new Channel{ExternalId=Stable((Attr(pending,"tvg-id")??name)+"|"+line),Name=name,LogoUrl=Attr(pending,"tvg-logo"),EpgChannelId=Attr(pending,"tvg-id"),CategoryId=catId,StreamUrl=line});pending=null;}}return new M3uImportResult(categories.Values.OrderBy(x=>x.Name).ToList(),channels);}
+static string? Attr(string s,string n){var m=Regex.Match(s,Regex.Escape(n)+"\\s*=\\s*\"([^\"]*)\"",RegexOptions.IgnoreCase);return m.Success?m.Groups[1].Value:null;}
+static string Stable(string s)=>Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(s))).Substring(0,24);
+}}

@@ -1,0 +1,7 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Vellario.Core.Enums;
+using Vellario.Core.Interfaces;
+using Vellario.Core.Models;
+namespace Vellario.Providers.Xtream { public sealed class XtreamProviderClient:IProviderClient { public ProviderType Type=>ProviderType.Xtream; public Task<ProviderValidationResult> ValidateAsync(Provider p,CancellationToken c=default)=>Task.FromResult(new ProviderValidationResult(false,"Not implemented")); public Task<IReadOnlyList<Category>> GetLiveCategoriesAsync(Provider p,CancellationToken c=default)=>Task.FromResult<IReadOnlyList<Category>>(System.Array.Empty<Category>()); public Task<IReadOnlyList<Channel>> GetChannelsAsync(Provider p,CancellationToken c=default)=>Task.FromResult<IReadOnlyList<Channel>>(System.Array.Empty<Channel>()); public Task<IReadOnlyList<Movie>> GetMoviesAsync(Provider p,CancellationToken c=default)=>Task.FromResult<IReadOnlyList<Movie>>(System.Array.Empty<Movie>()); public Task<IReadOnlyList<Series>> GetSeriesAsync(Provider p,CancellationToken c=default)=>Task.FromResult<IReadOnlyList<Series>>(System.Array.Empty<Series>()); public Task<IReadOnlyList<Episode>> GetEpisodesAsync(Provider p,string id,CancellationToken c=default)=>Task.FromResult<IReadOnlyList<Episode>>(System.Array.Empty<Episode>()); public Task<StreamInfo> ResolveStreamAsync(Provider p,ContentType t,string id,CancellationToken c=default)=>Task.FromResult(new StreamInfo()); } }

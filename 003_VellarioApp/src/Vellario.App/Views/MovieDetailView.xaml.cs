@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Vellario.App.Views;
+
+public partial class MovieDetailView : UserControl
+{
+    public MovieDetailView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows;
+using System.Windows.Controls;
+using Vellario.Core.Enums;
+using Vellario.Core.Models;
+
+namespace Vellario.App.Views;
+
+public partial class MultiViewView : UserControl
+{
+    public MultiViewView() { InitializeComponent(); }
+}
