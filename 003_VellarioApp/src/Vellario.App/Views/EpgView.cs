@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Vellario.App.Services;
 using Vellario.Core.Models;
 
 namespace Vellario.App.Views

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Vellario.App.Services;
 using Vellario.Core.Enums;
 using Vellario.Core.Models;
 

@@ -50,7 +50,7 @@ namespace Vellario.App.Views
         {
             if (SeriesList is null) return;
             var cat = (CategoryBox.SelectedItem as Cat)?.Id; var q = SearchBox.Text.Trim();
-            var rows = _all.Where(x => (cat is null || x.CategoryId == cat) && (q.Length == 0 || x.Title.Contains(q, StringComparison.OrdinalIgnoreCase))).Select(x => new Row(x, _cats.TryGetValue(x.CategoryId ?? "", out var n) ? n : "Uncategorized", _favorites.Contains($"{x.ProviderId}:{ContentType.Series}:{x.ExternalId}"))).ToList();
+            var rows = _all.Where(x => (cat is null || x.CategoryId == cat) && (q.Length == 0 || x.Title.Contains(q, StringComparison.OrdinalIgnoreCase))).Select(x => new Row(x, _cats.TryGetValue(x.CategoryId ?? "", out var n) ? n : "Uncategorized", _favorites.Contains($"{x.ProviderId}:{(int)ContentType.Series}:{x.ExternalId}"))).ToList();
             SeriesList.ItemsSource = rows; CountText.Text = cat != null || q.Length > 0 ? $"Showing: {rows.Count:N0} of {_all.Count:N0}" : $"Series: {_all.Count:N0}";
         }
         private async void Favorite_Click(object s, RoutedEventArgs e) { if (s is Button { Tag: Row r }) { await App.Database.ToggleFavoriteAsync(r.Series.ProviderId, ContentType.Series, r.Series.ExternalId); _favorites = await App.Database.GetFavoriteKeysAsync(); Apply(); } }

@@ -3,9 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
-using Vellario.Infrastructure.Services;
-using Vellario.Infrastructure.Settings;
-using Vellario.Infrastructure.ViewModels;
 
 namespace Vellario.App.Views;
 

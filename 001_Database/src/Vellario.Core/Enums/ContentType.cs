@@ -1,0 +1,11 @@
+namespace Vellario.Core.Enums;
+
+/// <summary>Kind of catalog content; the numbers are stored in the database.</summary>
+public enum ContentType
+{
+    Live = 0,
+    LiveTv = Live,
+    Channel = Live,
+    Movie = 1,
+    Series = 2
+}

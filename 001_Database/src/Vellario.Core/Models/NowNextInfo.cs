@@ -1,0 +1,3 @@
+namespace Vellario.Core.Models;
+
+public sealed record NowNextInfo(long ChannelId, EpgProgramme? Now, EpgProgramme? Next);

@@ -1,0 +1,3 @@
+namespace Vellario.Core.Models;
+
+public sealed record ProviderValidationResult(bool IsValid, string Message);

@@ -1,0 +1,5 @@
+namespace Vellario.Core.Models;
+
+public sealed class StreamInfo
+{
+}
