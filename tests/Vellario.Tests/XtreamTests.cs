@@ -126,13 +126,7 @@ public class XtreamTests(XtreamFixture xtream) : IClassFixture<XtreamFixture>
         var p = Assert.Single(await db.GetProvidersAsync());
 
         var result = await new XtreamClient().ImportAsync(p.BaseUrl, p.Username!, p.Password!);
-        foreach (var c in result.Categories) c.ProviderId = p.Id;
-        foreach (var c in result.Channels) c.ProviderId = p.Id;
-        foreach (var c in result.Movies) c.ProviderId = p.Id;
-        foreach (var c in result.Series) c.ProviderId = p.Id;
-        await db.SaveXtreamAsync(p.Id, result.Categories, result.Channels, result.Movies, result.Series);
-        var epg = await new XmltvService().ImportXtreamAsync(p.BaseUrl, p.Username!, p.Password!);
-        await db.SaveEpgAsync(p.Id, p.Name + " EPG", XmltvService.BuildXtreamUrl(p.BaseUrl, p.Username!, p.Password!), epg.Channels, epg.Programmes);
+        await SaveCatalogAndGuideAsync(db, p.Id, p.Name, result, p.BaseUrl, p.Username!, p.Password!);
         await db.TouchProviderSyncAsync(p.Id);
 
         Assert.Equal(2, (await db.GetChannelsAsync()).Count);
@@ -146,16 +140,22 @@ public class XtreamTests(XtreamFixture xtream) : IClassFixture<XtreamFixture>
     private static async Task<long> ImportXtreamAsync(VellarioDatabase db, string server)
     {
         const string user = XtreamFixture.User, pass = XtreamFixture.Password;
-        server = server.Trim().TrimEnd('/');
         var result = await new XtreamClient().ImportAsync(server, user, pass);
         var id = await db.UpsertXtreamProviderAsync("Xtream Provider", server, user, pass);
+        await SaveCatalogAndGuideAsync(db, id, "Xtream Provider", result, server, user, pass);
+        return id;
+    }
+
+    // What Import Xtream and Refresh Provider both do once the provider row exists.
+    private static async Task SaveCatalogAndGuideAsync(VellarioDatabase db, long id, string name, XtreamImportResult result,
+        string server, string user, string pass)
+    {
         foreach (var c in result.Categories) c.ProviderId = id;
         foreach (var c in result.Channels) c.ProviderId = id;
         foreach (var c in result.Movies) c.ProviderId = id;
         foreach (var c in result.Series) c.ProviderId = id;
         await db.SaveXtreamAsync(id, result.Categories, result.Channels, result.Movies, result.Series);
         var epg = await new XmltvService().ImportXtreamAsync(server, user, pass);
-        await db.SaveEpgAsync(id, "Xtream Provider EPG", XmltvService.BuildXtreamUrl(server, user, pass), epg.Channels, epg.Programmes);
-        return id;
+        await db.SaveEpgAsync(id, name + " EPG", XmltvService.BuildXtreamUrl(server, user, pass), epg.Channels, epg.Programmes);
     }
 }
