@@ -56,12 +56,16 @@ public class CatalogTests
     }
 
     [Fact]
-    public async Task Providers_are_edited_refreshed_and_cleared_keeping_favorites()
+    public async Task Providers_are_edited_refreshed_and_cleared_keeping_favorites_and_guide()
     {
         var catalog = await TestCatalog.CreateAsync();
         var db = catalog.Database;
+        var now = DateTime.UtcNow;
+        await db.SaveEpgAsync(null, "External XMLTV", "guide.xml", [new EpgChannel { ExternalId = "one.tv", DisplayName = "News One" }],
+            [new EpgProgramme { ChannelExternalId = "one.tv", Title = "Bulletin", StartUtc = now.AddHours(-1), EndUtc = now.AddHours(1) }]);
         var id = await ImportPlaylistAsync(db, "Playlist", catalog.WriteFile("list.m3u", Playlist));
         var first = Assert.Single(await db.GetChannelsAsync());
+        Assert.Equal("Bulletin", (await db.GetNowNextAsync(now))[first.Id].Now?.Title);
         await db.ToggleFavoriteAsync(id, ContentType.Live, first.ExternalId);
 
         var p = Assert.Single(await db.GetProvidersAsync());
@@ -79,9 +83,12 @@ public class CatalogTests
         foreach (var c in result.Categories) c.ProviderId = p.Id;
         foreach (var c in result.Channels) c.ProviderId = p.Id;
         await db.SaveM3uAsync(p.Id, result.Categories, result.Channels);
+        await db.AutoMapEpgAsync();
         await db.TouchProviderSyncAsync(p.Id);
 
-        Assert.Equal(["News One", "Two"], (await db.GetChannelsAsync()).Select(c => c.Name));
+        var channels = await db.GetChannelsAsync();
+        Assert.Equal(["News One", "Two"], channels.Select(c => c.Name));
+        Assert.Equal("Bulletin", (await db.GetNowNextAsync(now))[channels[0].Id].Now?.Title);
         Assert.True((await db.GetProviderAsync(id))!.LastSyncUtc > synced);
         Assert.Equal("News One", Assert.Single(await db.GetFavoritesAsync()).Title);
 
@@ -119,6 +126,7 @@ public class CatalogTests
         foreach (var c in result.Categories) c.ProviderId = providerId;
         foreach (var c in result.Channels) c.ProviderId = providerId;
         await db.SaveM3uAsync(providerId, result.Categories, result.Channels);
+        await db.AutoMapEpgAsync();
         return providerId;
     }
 

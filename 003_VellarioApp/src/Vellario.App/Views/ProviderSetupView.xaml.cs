@@ -47,6 +47,7 @@ public partial class ProviderSetupView : UserControl
             foreach (var c in result.Categories) c.ProviderId = providerId;
             foreach (var c in result.Channels) c.ProviderId = providerId;
             await App.Database.SaveM3uAsync(providerId, result.Categories, result.Channels);
+            await App.Database.AutoMapEpgAsync();
             StatusText.Text = $"Imported {result.Channels.Count:N0} channels in {result.Categories.Count:N0} categories. Open Live TV to browse them.";
         }
         catch (System.Exception ex) { StatusText.Text = "Import failed: " + ex.Message; }
@@ -204,6 +205,7 @@ public partial class ProviderSetupView : UserControl
                 foreach (var c in result.Categories) c.ProviderId = p.Id;
                 foreach (var c in result.Channels) c.ProviderId = p.Id;
                 await App.Database.SaveM3uAsync(p.Id, result.Categories, result.Channels);
+                await App.Database.AutoMapEpgAsync();
                 await App.Database.TouchProviderSyncAsync(p.Id);
                 ManageStatusText.Text = $"Refresh complete: {result.Channels.Count:N0} channels in {result.Categories.Count:N0} categories.";
             }
