@@ -5,7 +5,7 @@ namespace Vellario.Tests;
 public class M3uTests
 {
     [Fact]
-    public async Task Import_playlist_saves_channels_under_their_groups()
+    public async Task Import_playlist_saves_channels_under_their_groups_and_a_second_import_updates_them()
     {
         var catalog = await TestCatalog.CreateAsync();
         var source = catalog.WriteFile("list.m3u", """
@@ -29,6 +29,10 @@ public class M3uTests
         Assert.Equal(("one.tv", "http://logos.test/one.png", "http://streams.test/1.ts"), (one.EpgChannelId, one.LogoUrl, one.StreamUrl));
         Assert.Null(channels[0].EpgChannelId);
         Assert.Equal(source, (await catalog.Database.GetProviderAsync(id))!.PlaylistUrl);
+
+        Assert.Equal(id, await CatalogTests.ImportPlaylistAsync(catalog.Database, "News", source));
+        Assert.Equal("News", Assert.Single(await catalog.Database.GetProvidersAsync()).Name);
+        Assert.Equal(3, (await catalog.Database.GetChannelsAsync()).Count);
     }
 
     [Fact]

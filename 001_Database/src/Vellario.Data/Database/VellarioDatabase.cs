@@ -24,6 +24,14 @@ public sealed class VellarioDatabase
     public async Task<long> UpsertM3uProviderAsync(string name, string source)
     {
         await using var c=new SqliteConnection(ConnectionString); await c.OpenAsync();
+        using var find=c.CreateCommand(); find.CommandText="SELECT id FROM providers WHERE type=$t AND playlist_url=$u LIMIT 1";
+        find.Parameters.AddWithValue("$t",(int)Core.Enums.ProviderType.M3u); find.Parameters.AddWithValue("$u",source);
+        if(await find.ExecuteScalarAsync() is long existing)
+        {
+            using var up=c.CreateCommand(); up.CommandText="UPDATE providers SET name=$n,enabled=1,last_sync_utc=$now WHERE id=$id";
+            up.Parameters.AddWithValue("$n",name); up.Parameters.AddWithValue("$now",DateTime.UtcNow.ToString("O")); up.Parameters.AddWithValue("$id",existing);
+            await up.ExecuteNonQueryAsync(); return existing;
+        }
         using var cmd=c.CreateCommand();
         cmd.CommandText="INSERT INTO providers(name,type,playlist_url,enabled,created_utc,last_sync_utc) VALUES($n,$t,$u,1,$now,$now); SELECT last_insert_rowid();";
         cmd.Parameters.AddWithValue("$n",name); cmd.Parameters.AddWithValue("$t",(int)Core.Enums.ProviderType.M3u); cmd.Parameters.AddWithValue("$u",source); cmd.Parameters.AddWithValue("$now",DateTime.UtcNow.ToString("O"));
