@@ -29,12 +29,15 @@ public sealed class TestCatalog
     }
 
     /// <summary>Rows in a table, for what no program screen reads back.</summary>
-    public long Count(string table)
+    public long Count(string table) => (long)Scalar("SELECT COUNT(*) FROM " + table)!;
+
+    /// <summary>The first value a query returns, for what no program screen reads back.</summary>
+    public object? Scalar(string sql)
     {
         using var c = new SqliteConnection(Database.ConnectionString);
         c.Open();
         using var cmd = c.CreateCommand();
-        cmd.CommandText = "SELECT COUNT(*) FROM " + table;
-        return (long)cmd.ExecuteScalar()!;
+        cmd.CommandText = sql;
+        return cmd.ExecuteScalar();
     }
 }

@@ -91,6 +91,7 @@ public class XtreamTests(XtreamFixture xtream) : IClassFixture<XtreamFixture>
         Assert.Equal("Drama", (await db.GetCategoryNamesAsync(ContentType.Series))[series.CategoryId!]);
         var nowNext = await db.GetNowNextAsync(DateTime.UtcNow);
         Assert.Equal("Bulletin", nowNext[channels.Single(c => c.Name == "News One").Id].Now?.Title);
+        Assert.DoesNotContain(XtreamFixture.Password, (string)catalog.Scalar("SELECT source_url FROM epg_sources")!);
 
         await db.ToggleFavoriteAsync(id, ContentType.Movie, movie.ExternalId);
         Assert.Equal(id, await ImportXtreamAsync(db, xtream.Server));
@@ -156,6 +157,6 @@ public class XtreamTests(XtreamFixture xtream) : IClassFixture<XtreamFixture>
         foreach (var c in result.Series) c.ProviderId = id;
         await db.SaveXtreamAsync(id, result.Categories, result.Channels, result.Movies, result.Series);
         var epg = await new XmltvService().ImportXtreamAsync(server, user, pass);
-        await db.SaveEpgAsync(id, name + " EPG", XmltvService.BuildXtreamUrl(server, user, pass), epg.Channels, epg.Programmes);
+        await db.SaveEpgAsync(id, name + " EPG", XmltvService.BuildXtreamUrl(server, user, ""), epg.Channels, epg.Programmes);
     }
 }

@@ -120,7 +120,7 @@ public static class RecordingService
 
         process.Exited += (_, _) =>
         {
-            lock (Gate) Active.Remove(channel.Id);
+            lock (Gate) if (Active.GetValueOrDefault(channel.Id) == session) Active.Remove(channel.Id);
             Changed?.Invoke(null, EventArgs.Empty);
         };
 

@@ -34,7 +34,10 @@ namespace Vellario.App.Views
         {
             StatusText.Text = "Loading guide...";
 
-            _guide = await App.Database.GetGuideAsync(_startUtc, _startUtc + _span);
+            var startUtc = _startUtc;
+            var guide = await App.Database.GetGuideAsync(startUtc, startUtc + _span);
+            if (startUtc != _startUtc) return; // a later click moved the guide; its own load draws it
+            _guide = guide;
 
             Render();
 

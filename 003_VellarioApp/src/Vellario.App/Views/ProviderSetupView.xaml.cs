@@ -87,7 +87,8 @@ public partial class ProviderSetupView : UserControl
         {
             var result = await new XtreamClient().ImportAsync(server, user, pass);
             var protectedPassword = new DpapiCredentialProtector().Protect(pass);
-            var id = await App.Database.UpsertXtreamProviderAsync(string.IsNullOrWhiteSpace(XtreamNameBox.Text) ? "Xtream Provider" : XtreamNameBox.Text.Trim(), server, user, protectedPassword);
+            var name = string.IsNullOrWhiteSpace(XtreamNameBox.Text) ? "Xtream Provider" : XtreamNameBox.Text.Trim();
+            var id = await App.Database.UpsertXtreamProviderAsync(name, server, user, protectedPassword);
             foreach (var c in result.Categories) c.ProviderId = id;
             foreach (var c in result.Channels) c.ProviderId = id;
             foreach (var c in result.Movies) c.ProviderId = id;
@@ -97,8 +98,8 @@ public partial class ProviderSetupView : UserControl
             try
             {
                 var epg = await new XmltvService().ImportXtreamAsync(server, user, pass);
-                var epgUrl = XmltvService.BuildXtreamUrl(server, user, pass);
-                await App.Database.SaveEpgAsync(id, XtreamNameBox.Text.Trim() + " EPG", epgUrl, epg.Channels, epg.Programmes);
+                var epgUrl = XmltvService.BuildXtreamUrl(server, user, ""); // stored without the password, which the provider keeps protected
+                await App.Database.SaveEpgAsync(id, name + " EPG", epgUrl, epg.Channels, epg.Programmes);
                 XtreamStatusText.Text = $"Import complete: {result.Channels.Count:N0} live channels, {result.Movies.Count:N0} movies, {result.Series.Count:N0} series; EPG: {epg.Channels.Count:N0} guide channels / {epg.Programmes.Count:N0} programmes.";
             }
             catch (System.Exception epgEx) { XtreamStatusText.Text = $"Catalog import complete: {result.Channels.Count:N0} live channels, {result.Movies.Count:N0} movies, {result.Series.Count:N0} series. EPG refresh failed (TV still works): {epgEx.Message}"; }
@@ -224,7 +225,7 @@ public partial class ProviderSetupView : UserControl
                 try
                 {
                     var epg = await new XmltvService().ImportXtreamAsync(p.BaseUrl!, p.Username!, pass);
-                    await App.Database.SaveEpgAsync(p.Id, p.Name + " EPG", XmltvService.BuildXtreamUrl(p.BaseUrl!, p.Username!, pass), epg.Channels, epg.Programmes);
+                    await App.Database.SaveEpgAsync(p.Id, p.Name + " EPG", XmltvService.BuildXtreamUrl(p.BaseUrl!, p.Username!, ""), epg.Channels, epg.Programmes);
                     epgNote = $" EPG: {epg.Programmes.Count:N0} programmes.";
                 }
                 catch (System.Exception epgEx) { epgNote = " EPG refresh failed (catalog is still usable): " + epgEx.Message; }

@@ -66,6 +66,7 @@ namespace Vellario.App.Views
                 var pass = new Vellario.Infrastructure.Security.DpapiCredentialProtector().Unprotect(provider.Password ?? "");
                 var episodes = await new Vellario.Providers.Xtream.XtreamClient().GetEpisodesAsync(provider.BaseUrl, provider.Username ?? "", pass, r.Series.Id, r.Series.ExternalId);
                 await App.Database.SaveEpisodesAsync(r.Series.Id, episodes);
+                if ((SeriesList.SelectedItem as Row)?.Series.Id != r.Series.Id) return; // another series was chosen meanwhile
                 EpisodeList.ItemsSource = episodes.Select(x => new EpRow(x)).ToList();
                 if (episodes.Count == 0) MessageBox.Show("The provider returned no episodes for this series.", "Lame-O");
             }
