@@ -34,7 +34,7 @@ public sealed class XtreamClient
             return new XtreamAccountResult(authenticated, authenticated ? "Login successful." : $"Login failed. Account status: {status ?? "unknown"}",
                 status, expires, active, max);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!ct.IsCancellationRequested)
         {
             return new XtreamAccountResult(false, ex.Message);
         }
