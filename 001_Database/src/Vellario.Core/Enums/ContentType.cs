@@ -4,8 +4,6 @@ namespace Vellario.Core.Enums;
 public enum ContentType
 {
     Live = 0,
-    LiveTv = Live,
-    Channel = Live,
     Movie = 1,
     Series = 2
 }

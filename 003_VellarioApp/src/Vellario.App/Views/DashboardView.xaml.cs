@@ -34,7 +34,7 @@ public partial class DashboardView : UserControl
         SeriesCount.Text = $"{series.Count:N0}";
         FavoriteCount.Text = $"{_favorites.Count:N0}";
 
-        FavoritesList.ItemsSource = _favorites.Where(x => x.ContentType == ContentType.Channel).Take(25).ToList();
+        FavoritesList.ItemsSource = _favorites.Where(x => x.ContentType == ContentType.Live).Take(25).ToList();
 
         var nowNext = await App.Database.GetNowNextAsync(DateTime.UtcNow);
         _now = channels

@@ -66,7 +66,7 @@ namespace Vellario.App.Views
         {
             return t switch
             {
-                ContentType.LiveTv => "Live TV",
+                ContentType.Live => "Live TV",
                 ContentType.Movie => "Movies",
                 ContentType.Series => "Series",
                 _ => t.ToString()
@@ -98,7 +98,7 @@ namespace Vellario.App.Views
         {
             switch (r.Item.ContentType)
             {
-                case ContentType.LiveTv:
+                case ContentType.Live:
                 case ContentType.Movie:
                     if (!string.IsNullOrWhiteSpace(r.Item.StreamUrl))
                     {

@@ -198,7 +198,7 @@ public partial class ProviderSetupView : UserControl
         ManageStatusText.Text = "Refreshing " + p.Name + "...";
         try
         {
-            if (p.Type == ProviderType.M3U)
+            if (p.Type == ProviderType.M3u)
             {
                 if (string.IsNullOrWhiteSpace(p.PlaylistUrl)) throw new InvalidOperationException("This M3U provider has no playlist source.");
                 var result = await new M3uImportService().ImportAsync(p.PlaylistUrl!);
