@@ -197,7 +197,7 @@ public sealed class VellarioDatabase
         var existing=await q.ExecuteScalarAsync();
         if(existing!=null)
         {
-            using var del=c.CreateCommand(); del.CommandText="DELETE FROM favorites WHERE id=$id"; del.Parameters.AddWithValue("$id",(long)existing); await del.ExecuteNonQueryAsync();
+            using var del=c.CreateCommand(); del.CommandText="DELETE FROM favorites WHERE id=$id"; del.Parameters.AddWithValue("$id",existing); await del.ExecuteNonQueryAsync();
             return false;
         }
         using var ins=c.CreateCommand(); ins.CommandText="INSERT INTO favorites(provider_id,content_type,content_id,created_utc) VALUES($p,$t,$i,$d)"; ins.Parameters.AddWithValue("$p",providerId); ins.Parameters.AddWithValue("$t",(int)type); ins.Parameters.AddWithValue("$i",contentId); ins.Parameters.AddWithValue("$d",DateTime.UtcNow.ToString("O"));

@@ -57,9 +57,9 @@ public partial class LiveTVView : UserControl
 
     private ChannelRow MakeRow(Channel x)
     {
-        _epg.TryGetValue(x.Id, out var eapg);
+        _epg.TryGetValue(x.Id, out var nowNext);
         var label = _cats.TryGetValue(x.CategoryId ?? "", out var c) ? c : x.CategoryId ?? "Uncategorized";
-        return new ChannelRow(x, label, Format("Now", eapg?.Now), Format("Next", eapg?.Next));
+        return new ChannelRow(x, label, Format("Now", nowNext?.Now), Format("Next", nowNext?.Next));
     }
 
     private static string Format(string label, EpgProgramme? p) =>

@@ -64,8 +64,7 @@ public partial class MoviesView : UserControl
     void Play(Row r)
     {
         if (string.IsNullOrWhiteSpace(r.Movie.StreamUrl)) return;
-        var window = Window.GetWindow(this);
-        PlayerLauncher.Play(new Channel { Name = r.Movie.Title, StreamUrl = r.Movie.StreamUrl, LogoUrl = r.Movie.PosterUrl }, window);
+        PlayerLauncher.Play(new Channel { Name = r.Movie.Title, StreamUrl = r.Movie.StreamUrl, LogoUrl = r.Movie.PosterUrl }, Window.GetWindow(this));
     }
     
     record Cat(string? Id, string Name);

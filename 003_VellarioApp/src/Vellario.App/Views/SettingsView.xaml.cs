@@ -28,7 +28,7 @@ public partial class SettingsView
         DurationBox.ItemsSource = durations;
         DurationBox.SelectedValue = durations.Any(x => x.Minutes == settings.DefaultDurationMinutes)
             ? settings.DefaultDurationMinutes
-            : (int?)60;
+            : 60;
 
         var ffmpeg = RecordingService.FindFfmpeg();
         FfmpegText.Text = ffmpeg is null
